@@ -1,6 +1,5 @@
-// Stand-in for the ServersideQoL framework: its plug-in and config bases, its logger, the processors
-// that it initialises and drives every frame, its registries of players and containers, and
-// variables that a plug-in keeps on objects.
+// Stand-in for the ServersideQoL framework: plug-in and config bases, logger, the processors that it
+// initialises and drives every frame, its player and container registries, and object variables.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,9 +15,8 @@ namespace ServersideQoL
     /// <summary>Writes as BepInEx's console log does.</summary>
     public sealed class Logger(string source)
     {
-        public void LogInfo(object data)=>Write("Info",data);
-        public void LogError(object data)=>Write("Error",data);
-        private void Write(string level,object data)=>Console.WriteLine($"[{level,-7}:{source,10}] {data}");
+        public void LogInfo(object data)=>Console.WriteLine($"[Info   :{source,10}] {data}");
+        public void LogError(object data)=>Console.WriteLine($"[Error  :{source,10}] {data}");
     }
     public abstract class ConfigBase<T> where T:ConfigBase<T>
     {
@@ -33,14 +31,13 @@ namespace ServersideQoL
         protected ServersideQoLPluginBase(){CreateConfigSingleton(Config,Logger);RegisterProcessors(new Processor.Collection(Logger));}
         protected abstract TConfig CreateConfigSingleton(ConfigFile cfg,Logger logger);
         protected abstract void RegisterProcessors(IProcessorCollection processors);
-        /// <summary>A variable kept on objects' ZDOs under this plug-in's GUID and the name.</summary>
         public static ServerVar<T> RegisterServerVar<T>(string name)=>new($"{Plugin.GUID}.{name}");
     }
     /// <summary>The framework's own plug-in: initialises the processors once the server runs, then drives them every frame.</summary>
     public sealed class Framework:MonoBehaviour{private void Awake()=>Processor.InitializeAll();private void Update()=>Processor.ProcessAll();}
 
     public sealed record ServersideQoLZDO(ZDO ZDO){public ObjectRPC RPC=>new(ZDO);public ObjectVars Vars=>new(ZDO);}
-    /// <summary>Routed RPCs to the object's owner; Container names the chest's own.</summary>
+    /// <summary>Routed RPCs to the object's owner; Container holds the chest's.</summary>
     public sealed class ObjectRPC(ZDO zdo)
     {
         public ObjectRPC Container=>this;
@@ -59,9 +56,7 @@ namespace ServersideQoL.Utilities
 
 namespace ServersideQoL.Processors
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class ProcessorAttribute(string id):Attribute;
-    [AttributeUsage(AttributeTargets.Class,AllowMultiple=true)]
     public sealed class DependsOnAttribute<T>:Attribute where T:Processor;
     public sealed class ProcessorPrefabInfo<T> where T:Component;
     public interface IProcessorCollection{void Add<T>() where T:Processor,new();}
@@ -75,12 +70,11 @@ namespace ServersideQoL.Processors
         internal static void InitializeAll(){foreach(var p in All.Values)p.Initialize();}
         internal static void ProcessAll(){foreach(var p in All.Values.ToArray())p.ProcessFrame();}
         protected Logger Logger{get;private set;}
-        /// <summary>What this processor placed and hasn't destroyed.</summary>
         protected HashSet<ServersideQoLZDO> PlacedObjects{get;}=new();
         protected virtual void Initialize(){}
         private protected virtual void ProcessFrame(){}
         [Flags]public enum CreatorMarkers{Data=1,OwnerOnly=2}
-        /// <summary>A server-owned object whose creator is the marker.</summary>
+        /// <summary>A server-owned object whose creator is the marker, kept in PlacedObjects.</summary>
         protected ServersideQoLZDO PlacePiece(Vector3 position,int prefab,float rotation,CreatorMarkers markers)
         {
             var zdo=Spawn(prefab,position,Quaternion.Euler(0,rotation,0));zdo.ZDO.Set(ZDOVars.s_creator,(long)markers);PlacedObjects.Add(zdo);return zdo;
@@ -95,7 +89,7 @@ namespace ServersideQoL.Processors
     {
         private readonly Dictionary<ZDO,float> due=new();
         protected abstract ProcessResult Process(ServersideQoLZDO zdo,IReadOnlyList<Peer> peers,TInfo info);
-        /// <summary>Hands Process each object whose prefab has the component that TInfo names, once the delay it asked for is over.</summary>
+        /// <summary>Hands Process each object whose prefab has TInfo's component, once the delay it asked for is over.</summary>
         private protected override void ProcessFrame()
         {
             var component=typeof(TInfo).GetGenericArguments()[0];var peers=ZNet.instance.GetPeers().Select(p=>new Peer(p)).ToList();var now=Time.realtimeSinceStartup;
@@ -105,20 +99,20 @@ namespace ServersideQoL.Processors
     }
 
     public sealed record PlayerState(long? PlayerID,long Owner,string PlayerName,ServersideQoLZDO ZDO);
+    /// <summary>The players whose objects their peers own.</summary>
     public sealed class PlayerRegistryProcessor:Processor
     {
-        /// <summary>The players whose objects their peers own.</summary>
         public IEnumerable<PlayerState> PlayerStates=>from p in ZNet.instance.GetPeers() from z in ZDOMan.instance.m_objectsByID.Values
             where z.GetPrefab()==Prefabs.Player&&z.GetOwner()==p.m_uid select new PlayerState(z.GetLong(ZDOVars.s_playerID),p.m_uid,p.m_playerName,new(z));
         public PlayerState GetStateForPeerID(long peerID)=>PlayerStates.FirstOrDefault(s=>s.Owner==peerID);
     }
     public sealed class ContainerRegistryProcessor:Processor{public ContainerState GetState(ServersideQoLZDO zdo)=>new(zdo.ZDO);}
     public sealed record ContainerState(ZDO ZDO){public ContainerInventory GetInventory()=>new(ZDO);}
-    /// <summary>A chest's items, kept on its ZDO, in an inventory sized from its prefab's Container.</summary>
+    /// <summary>A chest's items, kept on its ZDO, in an inventory of its prefab's size.</summary>
     public sealed class ContainerInventory(ZDO zdo)
     {
-        private static readonly Func<ZDO,Container> Of=z=>ZNetScene.instance.GetPrefab(z.GetPrefab()).GetComponent<Container>();
-        public Inventory Inventory{get;}=new(Of(zdo).m_width,Of(zdo).m_height);
+        private readonly Container size=ZNetScene.instance.GetPrefab(zdo.GetPrefab()).GetComponent<Container>();
+        public Inventory Inventory=>new(size.m_width,size.m_height);
         public List<ItemDrop.ItemData> Items{get;}=zdo.Get<List<ItemDrop.ItemData>>(ZDOVars.s_items)??new();
         public void Save()=>zdo.Set(ZDOVars.s_items,Items);
     }

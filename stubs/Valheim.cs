@@ -1,6 +1,5 @@
-// Stand-in for the Valheim server with one connected client and the game content that the plug-in
-// touches: its objects (ZDOs) and their packets, routed RPCs, 14 ground crops, a tree sapling, their
-// seed items, the private chest and the player. Not the game: no physics, rendering or world.
+// Stand-in for the Valheim server with one connected client: objects (ZDOs) and their packets, routed
+// RPCs, and the content the plug-in touches (14 crops, a tree sapling, their seeds, the private chest).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +14,6 @@ public static class ZDOVars{public const string s_creator="creator",s_plantTime=
 public static class MessageHud{public enum MessageType{TopLeft=1}}
 public static class ZoneSystem{public static Vector2i GetZone(Vector3 p)=>new((int)Math.Floor((p.x+32)/64),(int)Math.Floor((p.z+32)/64));}
 
-/// <summary>A networked object: its id, prefab, place, owner and named values.</summary>
 public sealed class ZDO(ZDOID id,int prefab,Vector3 position,Quaternion rotation,long owner)
 {
     public readonly ZDOID m_uid=id;
@@ -39,15 +37,13 @@ public sealed class ZDOMan
     private uint nextID;
     public static long GetSessionID()=>instance.m_sessionID;
     public ZDO GetZDO(ZDOID id)=>m_objectsByID.GetValueOrDefault(id);
-    /// <summary>A new object of this server's, owned by it.</summary>
     public ZDO CreateNewZDO(int prefab,Vector3 position,Quaternion rotation){var id=new ZDOID(m_sessionID,++nextID);return m_objectsByID[id]=new(id,prefab,position,rotation,m_sessionID);}
     public bool DestroyZDO(ZDO zdo)=>m_objectsByID.Remove(zdo.m_uid);
-    /// <summary>Adds the objects in the zones within area of this zone.</summary>
     public void FindSectorObjects(Vector2i sector,int area,List<ZDO> sectorObjects)
         =>sectorObjects.AddRange(m_objectsByID.Values.Where(z=>ZoneSystem.GetZone(z.GetPosition()) is var g&&Math.Abs(g.x-sector.x)<=area&&Math.Abs(g.y-sector.y)<=area));
     /// <summary>
-    /// A client's objects: removed ids, then per object its id, revisions, owner, position and data
-    /// (prefab, rotation, long values) until ZDOID.None. Creates those it doesn't know yet.
+    /// Removed ids, then per object its id, revisions, owner, position and data (prefab, rotation,
+    /// long values) until ZDOID.None. Creates the objects it doesn't know yet.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ZDOData(ZRpc rpc,ZPackage pkg)
@@ -64,42 +60,40 @@ public sealed class ZDOMan
     }
 }
 
-/// <summary>A packet, written and read in order.</summary>
 public sealed class ZPackage
 {
-    private readonly MemoryStream stream=new();private readonly BinaryWriter writer;private readonly BinaryReader reader;
-    public ZPackage(){writer=new(stream);reader=new(stream);}
+    private readonly MemoryStream stream=new();private readonly BinaryWriter w;private readonly BinaryReader r;
+    public ZPackage(){w=new(stream);r=new(stream);}
     public ZPackage(byte[] data):this(){stream.Write(data);stream.Position=0;}
     public byte[] GetArray()=>stream.ToArray();
-    public void Write(int v)=>writer.Write(v);
-    public void Write(uint v)=>writer.Write(v);
-    public void Write(ushort v)=>writer.Write(v);
-    public void Write(long v)=>writer.Write(v);
-    public void Write(string v)=>writer.Write(v);
-    public void Write(ZDOID v){writer.Write(v.UserID);writer.Write(v.ID);}
-    public void Write(Vector3 v){writer.Write(v.x);writer.Write(v.y);writer.Write(v.z);}
-    public void Write(ZPackage v){var d=v.GetArray();writer.Write(d.Length);writer.Write(d);}
-    public int ReadInt()=>reader.ReadInt32();
-    public uint ReadUInt()=>reader.ReadUInt32();
-    public ushort ReadUShort()=>reader.ReadUInt16();
-    public long ReadLong()=>reader.ReadInt64();
-    public string ReadString()=>reader.ReadString();
-    public ZDOID ReadZDOID()=>new(reader.ReadInt64(),reader.ReadUInt32());
-    public Vector3 ReadVector3()=>new(reader.ReadSingle(),reader.ReadSingle(),reader.ReadSingle());
-    public void ReadPackage(ref ZPackage pkg)=>pkg=new(reader.ReadBytes(reader.ReadInt32()));
+    public void Write(int v)=>w.Write(v);
+    public void Write(uint v)=>w.Write(v);
+    public void Write(ushort v)=>w.Write(v);
+    public void Write(long v)=>w.Write(v);
+    public void Write(string v)=>w.Write(v);
+    public void Write(ZDOID v){w.Write(v.UserID);w.Write(v.ID);}
+    public void Write(Vector3 v){w.Write(v.x);w.Write(v.y);w.Write(v.z);}
+    public void Write(ZPackage v){var d=v.GetArray();w.Write(d.Length);w.Write(d);}
+    public int ReadInt()=>r.ReadInt32();
+    public uint ReadUInt()=>r.ReadUInt32();
+    public ushort ReadUShort()=>r.ReadUInt16();
+    public long ReadLong()=>r.ReadInt64();
+    public string ReadString()=>r.ReadString();
+    public ZDOID ReadZDOID()=>new(r.ReadInt64(),r.ReadUInt32());
+    public Vector3 ReadVector3()=>new(r.ReadSingle(),r.ReadSingle(),r.ReadSingle());
+    public void ReadPackage(ref ZPackage pkg)=>pkg=new(r.ReadBytes(r.ReadInt32()));
 }
 
-/// <summary>A client's connection: what it sends reaches the server as the received copy of its bytes.</summary>
+/// <summary>A client's connection: the server gets a copy of the bytes sent.</summary>
 public sealed class ZRpc{public void Send(ZPackage pkg)=>ZDOMan.instance.RPC_ZDOData(this,new(pkg.GetArray()));}
 
 public sealed class ZNet
 {
     public static ZNet instance;
-    private static readonly DateTime Start=new(2026,1,1);
     private readonly List<ZNetPeer> peers=new();
     public bool IsServer()=>true;
     public List<ZNetPeer> GetPeers()=>peers;
-    public DateTime GetTime()=>Start.AddSeconds(Time.realtimeSinceStartup);
+    public DateTime GetTime()=>new DateTime(2026,1,1).AddSeconds(Time.realtimeSinceStartup);
     /// <summary>A new world on a new server, with no peer yet.</summary>
     public static void StartServer(){instance=new();ZDOMan.instance=new();ZRoutedRpc.instance=new();ObjectDB.instance=new();ZNetScene.instance=new();}
 }
@@ -112,8 +106,8 @@ public sealed class ZRoutedRpc
 }
 
 /// <summary>
-/// The one client, as a connected peer: it sends its player and its plantings, carries seeds, and
-/// answers routed RPCs on the chests sent to it as the game's client does.
+/// The client, as a connected peer: it sends its player and plantings, carries seeds, and answers
+/// routed RPCs on the chests sent to it as the game's client does.
 /// </summary>
 public sealed class ZNetPeer(long playerID,string playerName)
 {
@@ -126,15 +120,15 @@ public sealed class ZNetPeer(long playerID,string playerName)
     public readonly HashSet<ZDOID> Received=new();
     private float yaw;private uint nextID;
     public bool IsReady()=>m_ready;
-    /// <summary>Joins the server and sends the player object, standing at position facing yaw degrees.</summary>
+    /// <summary>Joins and sends the player object, standing at position facing yaw degrees.</summary>
     public void Connect(Vector3 position,float yaw){this.yaw=yaw;ZNet.instance.GetPeers().Add(this);Send("Player",position,m_uid,m_uid,(ZDOVars.s_playerID,PlayerID));}
     public ZDOID Plant(string prefab,Vector3 position)=>Send(prefab,position,m_uid,m_uid,(ZDOVars.s_creator,PlayerID),(ZDOVars.s_plantTime,ZNet.instance.GetTime().Ticks));
-    /// <summary>Sends one new object as its own ZDOData packet, facing the player's way.</summary>
+    /// <summary>Sends one new object, facing the player's way, as a ZDOData packet of its own.</summary>
     public ZDOID Send(string prefab,Vector3 position,long userID,long owner,params (string name,long value)[] values)
     {
         var id=new ZDOID(userID,++nextID);var data=new ZPackage();data.Write(prefab.GetStableHashCode());data.Write(new Vector3(0,yaw,0));data.Write(values.Length);
         foreach(var (name,value) in values){data.Write(name);data.Write(value);}
-        var pkg=new ZPackage();pkg.Write(0);pkg.Write(id);pkg.Write((ushort)1);pkg.Write(1u);pkg.Write(owner);pkg.Write(position);pkg.Write(data);pkg.Write(ZDOID.None);
+        var pkg=new ZPackage();pkg.Write(0);pkg.Write(id);pkg.Write((ushort)0);pkg.Write(0u);pkg.Write(owner);pkg.Write(position);pkg.Write(data);pkg.Write(ZDOID.None);
         m_rpc.Send(pkg);return id;
     }
     internal void OnRoutedRPC(long sender,ZDOID target,string method,object[] args)
@@ -142,14 +136,14 @@ public sealed class ZNetPeer(long playerID,string playerName)
         if(method=="ShowMessage"){Messages.Add((string)args[1]);return;}
         var chest=ZDOMan.instance.GetZDO(target);if(chest==null||!Received.Contains(target))return;
         var items=chest.Get<List<ItemDrop.ItemData>>(ZDOVars.s_items)??new();
+        // Stack fills the chest's stacks of a carried item up to their free room; take all empties it.
         foreach(var i in items)
         {
             var name=i.m_dropPrefab.name;var carried=Seeds.GetValueOrDefault(name);
-            // Stack: fills this chest's stacks of a carried item up to their free room. Take all: empties the chest.
             var moved=method switch{"RPC_StackResponse" when (bool)args[0]=>Math.Min(carried,i.m_shared.m_maxStackSize-i.m_stack),"RPC_TakeAllResponse" when (bool)args[0]=>-i.m_stack,_=>0};
             i.m_stack+=moved;Seeds[name]=carried-moved;
         }
-        items.RemoveAll(i=>i.m_stack==0);chest.Set(ZDOVars.s_items,items);
+        items.RemoveAll(i=>i.m_stack==0);
         // A chest opened at its creator's request goes to the one who asked.
         if(method=="RPC_RequestOpen"&&(long)args[0]==chest.GetLong(ZDOVars.s_creator))chest.SetOwner(sender);
     }
@@ -161,14 +155,14 @@ public sealed class ZNetScene
     public static ZNetScene instance;
     private readonly Dictionary<int,GameObject> prefabs=new();
     public GameObject GetPrefab(int hash)=>prefabs.GetValueOrDefault(hash);
-    /// <summary>The content: each crop (and the tree sapling) with the item that its piece takes.</summary>
+    /// <summary>Each crop and the tree sapling with the item that its piece takes, the private chest and the player.</summary>
     public ZNetScene()
     {
-        foreach(var e in ("sapling_barley:Barley sapling_carrot:CarrotSeeds sapling_flax:Flax sapling_jotunpuffs:Jotunpuffs sapling_Kale:KaleSeeds sapling_magecap:Magecap sapling_oat:OatSeeds "
-            +"sapling_onion:OnionSeeds sapling_poteitr:PoteitrSeeds sapling_seedcarrot:Carrot sapling_seedkale:Kale sapling_seedonion:Onion sapling_seedturnip:Turnip sapling_turnip:TurnipSeeds Beech_Sapling:BeechSeeds").Split(' ').Select(e=>e.Split(':')))
+        foreach(var e in ("sapling_barley:Barley sapling_carrot:CarrotSeeds sapling_flax:Flax sapling_jotunpuffs:Jotunpuffs sapling_Kale:KaleSeeds sapling_magecap:Magecap sapling_oat:OatSeeds sapling_onion:OnionSeeds "
+            +"sapling_poteitr:PoteitrSeeds sapling_seedcarrot:Carrot sapling_seedkale:Kale sapling_seedonion:Onion sapling_seedturnip:Turnip sapling_turnip:TurnipSeeds Beech_Sapling:BeechSeeds").Split(' ').Select(e=>e.Split(':')))
         {
-            var item=ObjectDB.instance.m_itemByHash[e[1].GetStableHashCode()]=new(e[1]);item.AddComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize=50;
-            var plant=Add(e[0]);plant.AddComponent<Plant>().m_growRadius=e[0].StartsWith("sapling_")?0.5f:2;plant.AddComponent<Piece>().m_resources=[new(){m_resItem=item.GetComponent<ItemDrop>()}];
+            var item=(ObjectDB.instance.m_itemByHash[e[1].GetStableHashCode()]=new(e[1])).AddComponent<ItemDrop>();item.m_itemData.m_shared.m_maxStackSize=50;
+            var plant=Add(e[0]);plant.AddComponent<Plant>().m_growRadius=e[0].StartsWith("sapling_")?0.5f:2;plant.AddComponent<Piece>().m_resources=[new(){m_resItem=item}];
         }
         var chest=Add("piece_chest_private").AddComponent<Container>();chest.m_width=4;chest.m_height=2;Add("Player");
     }
@@ -182,10 +176,6 @@ public sealed class Inventory(int width,int height){public int GetWidth()=>width
 public sealed class ItemDrop:Component
 {
     public ItemData m_itemData=new();
-    public sealed class ItemData
-    {
-        public SharedData m_shared=new();public int m_stack=1;public Vector2i m_gridPos;public GameObject m_dropPrefab;
-        public ItemData Clone()=>(ItemData)MemberwiseClone();
-        public sealed class SharedData{public int m_maxStackSize=1;}
-    }
+    public sealed class ItemData{public SharedData m_shared=new();public int m_stack=1;public Vector2i m_gridPos;public GameObject m_dropPrefab;public ItemData Clone()=>(ItemData)MemberwiseClone();}
+    public sealed class SharedData{public int m_maxStackSize=1;}
 }
