@@ -24,7 +24,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>(T value){public T Value{get;set;}=value;}
     public sealed class ConfigFile(string path)
     {
-        /// <summary>Reads the entry from the file when it is there, else writes its default there.</summary>
+        // Reads the entry from the file when it is there, else writes its default there.
         public ConfigEntry<bool> Bind(string section,string key,bool defaultValue,string description)
         {
             string current=null;

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace ServersideQoL
 {
-    /// <summary>Writes as BepInEx's console log does.</summary>
+    // Writes as BepInEx's console log does.
     public sealed class Logger(string source)
     {
         public void LogInfo(object data)=>Console.WriteLine($"[Info   :{source,10}] {data}");
@@ -33,11 +33,11 @@ namespace ServersideQoL
         protected abstract void RegisterProcessors(IProcessorCollection processors);
         public static ServerVar<T> RegisterServerVar<T>(string name)=>new($"{Plugin.GUID}.{name}");
     }
-    /// <summary>The framework's own plug-in: initialises the processors once the server runs, then drives them every frame.</summary>
+    // The framework's own plug-in: initialises the processors once the server runs, then drives them every frame.
     public sealed class Framework:MonoBehaviour{private void Awake()=>Processor.InitializeAll();private void Update()=>Processor.ProcessAll();}
 
     public sealed record ServersideQoLZDO(ZDO ZDO){public ObjectRPC RPC=>new(ZDO);public ObjectVars Vars=>new(ZDO);}
-    /// <summary>Routed RPCs to the object's owner; Container holds the chest's.</summary>
+    // Routed RPCs to the object's owner; Container holds the chest's.
     public sealed class ObjectRPC(ZDO zdo)
     {
         public ObjectRPC Container=>this;
@@ -74,7 +74,7 @@ namespace ServersideQoL.Processors
         protected virtual void Initialize(){}
         private protected virtual void ProcessFrame(){}
         [Flags]public enum CreatorMarkers{Data=1,OwnerOnly=2}
-        /// <summary>A server-owned object whose creator is the marker, kept in PlacedObjects.</summary>
+        // A server-owned object whose creator is the marker, kept in PlacedObjects.
         protected ServersideQoLZDO PlacePiece(Vector3 position,int prefab,float rotation,CreatorMarkers markers)
         {
             var zdo=Spawn(prefab,position,Quaternion.Euler(0,rotation,0));zdo.ZDO.Set(ZDOVars.s_creator,(long)markers);PlacedObjects.Add(zdo);return zdo;
@@ -89,7 +89,7 @@ namespace ServersideQoL.Processors
     {
         private readonly Dictionary<ZDO,float> due=new();
         protected abstract ProcessResult Process(ServersideQoLZDO zdo,IReadOnlyList<Peer> peers,TInfo info);
-        /// <summary>Hands Process each object whose prefab has TInfo's component, once the delay it asked for is over.</summary>
+        // Hands Process each object whose prefab has TInfo's component, once the delay it asked for is over.
         private protected override void ProcessFrame()
         {
             var component=typeof(TInfo).GetGenericArguments()[0];var peers=ZNet.instance.GetPeers().Select(p=>new Peer(p)).ToList();var now=Time.realtimeSinceStartup;
@@ -99,7 +99,7 @@ namespace ServersideQoL.Processors
     }
 
     public sealed record PlayerState(long? PlayerID,long Owner,string PlayerName,ServersideQoLZDO ZDO);
-    /// <summary>The players whose objects their peers own.</summary>
+    // The players whose objects their peers own.
     public sealed class PlayerRegistryProcessor:Processor
     {
         public IEnumerable<PlayerState> PlayerStates=>from p in ZNet.instance.GetPeers() from z in ZDOMan.instance.m_objectsByID.Values
@@ -108,7 +108,7 @@ namespace ServersideQoL.Processors
     }
     public sealed class ContainerRegistryProcessor:Processor{public ContainerState GetState(ServersideQoLZDO zdo)=>new(zdo.ZDO);}
     public sealed record ContainerState(ZDO ZDO){public ContainerInventory GetInventory()=>new(ZDO);}
-    /// <summary>A chest's items, kept on its ZDO, in an inventory of its prefab's size.</summary>
+    // A chest's items, kept on its ZDO, in an inventory of its prefab's size.
     public sealed class ContainerInventory(ZDO zdo)
     {
         private readonly Container size=ZNetScene.instance.GetPrefab(zdo.GetPrefab()).GetComponent<Container>();

@@ -17,7 +17,7 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a,Vector3 b)=>new(a.y*b.z-a.z*b.y,a.z*b.x-a.x*b.z,a.x*b.y-a.y*b.x);
     }
 
-    /// <summary>A rotation; Euler angles in degrees, applied as Unity does: z, then x, then y.</summary>
+    // A rotation; Euler angles in degrees, applied as Unity does: z, then x, then y.
     public record struct Quaternion(float x,float y,float z,float w)
     {
         public static Quaternion operator*(Quaternion a,Quaternion b)=>new(a.w*b.x+a.x*b.w+a.y*b.z-a.z*b.y,a.w*b.y+a.y*b.w+a.z*b.x-a.x*b.z,a.w*b.z+a.z*b.w+a.x*b.y-a.y*b.x,a.w*b.w-a.x*b.x-a.y*b.y-a.z*b.z);
@@ -49,7 +49,7 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Live=new();
         internal void Call(string message)=>GetType().GetMethod(message,BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic)?.Invoke(this,null);
-        /// <summary>The engine's frame: 20 ms pass, then every live behaviour's Update runs.</summary>
+        // The engine's frame: 20 ms pass, then every live behaviour's Update runs.
         public static void Frame(){Time.realtimeSinceStartup+=0.02f;foreach(var b in Live.ToArray())b.Call("Update");}
     }
 }

@@ -41,10 +41,8 @@ public sealed class ZDOMan
     public bool DestroyZDO(ZDO zdo)=>m_objectsByID.Remove(zdo.m_uid);
     public void FindSectorObjects(Vector2i sector,int area,List<ZDO> sectorObjects)
         =>sectorObjects.AddRange(m_objectsByID.Values.Where(z=>ZoneSystem.GetZone(z.GetPosition()) is var g&&Math.Abs(g.x-sector.x)<=area&&Math.Abs(g.y-sector.y)<=area));
-    /// <summary>
-    /// Removed ids, then per object its id, revisions, owner, position and data (prefab, rotation,
-    /// long values) until ZDOID.None. Creates the objects it doesn't know yet.
-    /// </summary>
+    // Removed ids, then per object its id, revisions, owner, position and data (prefab, rotation,
+    // long values) until ZDOID.None. Creates the objects it doesn't know yet.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ZDOData(ZRpc rpc,ZPackage pkg)
     {
@@ -84,7 +82,7 @@ public sealed class ZPackage
     public void ReadPackage(ref ZPackage pkg)=>pkg=new(r.ReadBytes(r.ReadInt32()));
 }
 
-/// <summary>A client's connection: the server gets a copy of the bytes sent.</summary>
+// A client's connection: the server gets a copy of the bytes sent.
 public sealed class ZRpc{public void Send(ZPackage pkg)=>ZDOMan.instance.RPC_ZDOData(this,new(pkg.GetArray()));}
 
 public sealed class ZNet
@@ -94,7 +92,7 @@ public sealed class ZNet
     public bool IsServer()=>true;
     public List<ZNetPeer> GetPeers()=>peers;
     public DateTime GetTime()=>new DateTime(2026,1,1).AddSeconds(Time.realtimeSinceStartup);
-    /// <summary>A new world on a new server, with no peer yet.</summary>
+    // A new world on a new server, with no peer yet.
     public static void StartServer(){instance=new();ZDOMan.instance=new();ZRoutedRpc.instance=new();ObjectDB.instance=new();ZNetScene.instance=new();}
 }
 
@@ -105,10 +103,8 @@ public sealed class ZRoutedRpc
         =>ZNet.instance.GetPeers().FirstOrDefault(p=>p.m_uid==targetPeerID)?.OnRoutedRPC(ZDOMan.GetSessionID(),targetZDO,methodName,parameters);
 }
 
-/// <summary>
-/// The client, as a connected peer: it sends its player and plantings, carries seeds, and answers
-/// routed RPCs on the chests sent to it as the game's client does.
-/// </summary>
+// The client, as a connected peer: it sends its player and plantings, carries seeds, and answers
+// routed RPCs on the chests sent to it as the game's client does.
 public sealed class ZNetPeer(long playerID,string playerName)
 {
     public readonly ZRpc m_rpc=new();
@@ -120,10 +116,10 @@ public sealed class ZNetPeer(long playerID,string playerName)
     public readonly HashSet<ZDOID> Received=new();
     private float yaw;private uint nextID;
     public bool IsReady()=>m_ready;
-    /// <summary>Joins and sends the player object, standing at position facing yaw degrees.</summary>
+    // Joins and sends the player object, standing at position facing yaw degrees.
     public void Connect(Vector3 position,float yaw){this.yaw=yaw;ZNet.instance.GetPeers().Add(this);Send("Player",position,m_uid,m_uid,(ZDOVars.s_playerID,PlayerID));}
     public ZDOID Plant(string prefab,Vector3 position)=>Send(prefab,position,m_uid,m_uid,(ZDOVars.s_creator,PlayerID),(ZDOVars.s_plantTime,ZNet.instance.GetTime().Ticks));
-    /// <summary>Sends one new object, facing the player's way, as a ZDOData packet of its own.</summary>
+    // Sends one new object, facing the player's way, as a ZDOData packet of its own.
     public ZDOID Send(string prefab,Vector3 position,long userID,long owner,params (string name,long value)[] values)
     {
         var id=new ZDOID(userID,++nextID);var data=new ZPackage();data.Write(prefab.GetStableHashCode());data.Write(new Vector3(0,yaw,0));data.Write(values.Length);
@@ -155,7 +151,7 @@ public sealed class ZNetScene
     public static ZNetScene instance;
     private readonly Dictionary<int,GameObject> prefabs=new();
     public GameObject GetPrefab(int hash)=>prefabs.GetValueOrDefault(hash);
-    /// <summary>Each crop and the tree sapling with the item that its piece takes, the private chest and the player.</summary>
+    // Each crop and the tree sapling with the item that its piece takes, the private chest and the player.
     public ZNetScene()
     {
         foreach(var e in ("sapling_barley:Barley sapling_carrot:CarrotSeeds sapling_flax:Flax sapling_jotunpuffs:Jotunpuffs sapling_Kale:KaleSeeds sapling_magecap:Magecap sapling_oat:OatSeeds sapling_onion:OnionSeeds "

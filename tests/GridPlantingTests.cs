@@ -9,7 +9,7 @@ using ServersideQoL.Processors;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Loads the plug-in once, as the host does; each test makes its own world and client, sends packets and runs frames.</summary>
+// The plug-in is loaded once, as the host does; each test makes its own world and client.
 public class GridPlantingTests
 {
     private const string ConfigPath="BepInEx/config/local.finally.gridplanting.cfg";
@@ -79,11 +79,11 @@ public class GridPlantingTests
     [Fact]
     public void OtherPlantingsAreLeftAlone()
     {
-        var (now,me,other)=(ZNet.instance.GetTime().Ticks,client.m_uid,client.m_uid+1);
+        var (me,other,creator,now)=(client.m_uid,client.m_uid+1,(ZDOVars.s_creator,client.PlayerID),ZNet.instance.GetTime().Ticks);
         client.Plant("Beech_Sapling",new(0,0,0));
-        client.Send("sapling_carrot",new(10,0,0),other,me,(ZDOVars.s_creator,client.PlayerID),(ZDOVars.s_plantTime,now));
-        client.Send("sapling_carrot",new(20,0,0),me,other,(ZDOVars.s_creator,client.PlayerID),(ZDOVars.s_plantTime,now));
-        client.Send("sapling_carrot",new(30,0,0),me,me,(ZDOVars.s_creator,client.PlayerID),(ZDOVars.s_plantTime,now-160_000_000));
+        client.Send("sapling_carrot",new(10,0,0),other,me,creator,(ZDOVars.s_plantTime,now));
+        client.Send("sapling_carrot",new(20,0,0),me,other,creator,(ZDOVars.s_plantTime,now));
+        client.Send("sapling_carrot",new(30,0,0),me,me,creator,(ZDOVars.s_plantTime,now-160_000_000));
         client.Send("sapling_carrot",new(40,0,0),me,me,(ZDOVars.s_plantTime,now));
         client.m_ready=false;client.Plant("sapling_carrot",new(50,0,0));client.m_ready=true;
         Run();
