@@ -21,9 +21,10 @@ namespace FinallyGridPlanting
             if(seed==null)return false;
             var radius=prefab.GetComponent<Plant>().m_growRadius;var center=original.GetPosition();var near=new List<ZDO>();
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(center),1,near);
+            near.RemoveAll(z=>z.m_uid==original.m_uid||ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<Plant>()==null);
             positions=(from row in new[]{1,0,-1} from column in new[]{-1,0,1} where row!=0||column!=0
                 let offset=rotation*new Vector3(column*2*radius,0,row*2*radius) let cell=new Vector3(center.x+offset.x,center.y,center.z+offset.z)
-                where !near.Any(z=>z.m_uid!=original.m_uid&&ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<Plant>()!=null&&(z.GetPosition()-cell).sqrMagnitude<radius*radius)
+                where !near.Any(z=>(z.GetPosition()-cell).sqrMagnitude<radius*radius)
                 select cell).ToArray();
             return positions.Length>0;
         }
