@@ -111,7 +111,7 @@ namespace FinallyGridPlanting
         {
             // The helper is a private chest placed 1000 m below the plant, so it is out of sight.
             var helper=PlacePiece(new(position.x,-1000,position.z),Prefabs.PrivateChest,0,Processor.CreatorMarkers.Data|Processor.CreatorMarkers.OwnerOnly);
-            helper.ZDO.Set(ZDOVars.s_addedDefaultItems,true);Phase.Set(helper,phase);Player.Set(helper,player);Seed.Set(helper,(seed.name as string).GetStableHashCode());
+            helper.ZDO.Set(ZDOVars.s_addedDefaultItems,true);Phase.Set(helper,phase);Player.Set(helper,player);Seed.Set(helper,seed.name.GetStableHashCode());
             var inventory=Processor.Instance<ContainerRegistryProcessor>().GetState(helper).GetInventory();
             var max=seed.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
             var capacity=inventory.Inventory.GetWidth()*inventory.Inventory.GetHeight();
@@ -168,7 +168,7 @@ namespace FinallyGridPlanting
         {
             if(!PlacedObjects.Contains(helper)||helper.ZDO.GetOwner()!=ZDOMan.GetSessionID())return;
             var total=Processor.Instance<ContainerRegistryProcessor>().GetState(helper).GetInventory().Items
-                .Where(i=>(i.m_dropPrefab.name as string).GetStableHashCode()==Seed.Get(helper)).Sum(i=>i.m_stack);
+                .Where(i=>i.m_dropPrefab.name.GetStableHashCode()==Seed.Get(helper)).Sum(i=>i.m_stack);
             // A refund helper is removed once the player has taken everything. Otherwise its
             // flight is reset and the hand-off is repeated.
             if(Phase.Get(helper)==2){if(total==0)Finish(helper);else flights.Remove(helper);return;}
