@@ -178,15 +178,15 @@ namespace FinallyGridPlanting
             // Reverify at payment, not merely plan time: keep completed targets, drop any that are no longer valid.
             var original=ZDOMan.instance.GetZDO(Original.Get(helper));Vector3[] valid=Array.Empty<Vector3>();
             if(original!=null)TryPlan(original,out valid,out _,Rotation.Get(helper));
-            var completed=Completed.Get(helper);var pending=Targets.Get(helper)??throw new InvalidOperationException("Missing saved grid targets");
+            var completed=Completed.Get(helper);var targets=Targets.Get(helper)??throw new InvalidOperationException("Missing saved grid targets");
             // Targets already planted stay first, so Completed keeps indexing correctly when
             // Settle runs again.
-            pending=pending.Take(completed).Concat(pending.Skip(completed).Where(pos=>valid.Any(v=>(v-pos).sqrMagnitude<1e-4f))).ToArray();
-            Targets.Set(helper,pending);
+            targets=targets.Take(completed).Concat(targets.Skip(completed).Where(pos=>valid.Any(v=>(v-pos).sqrMagnitude<1e-4f))).ToArray();
+            Targets.Set(helper,targets);
             // Starts at completed, so a retry never plants the same spot twice.
-            for(var i=completed;i<Math.Min(canPay,pending.Length);i++)
+            for(var i=completed;i<Math.Min(canPay,targets.Length);i++)
             {
-                var child=Processor.Spawn(Crop.Get(helper),pending[i],Rotation.Get(helper));
+                var child=Processor.Spawn(Crop.Get(helper),targets[i],Rotation.Get(helper));
                 // Children take the creator, plant time and rotation from the original, so they
                 // grow in step with it.
                 child.ZDO.Set(ZDOVars.s_creator,Player.Get(helper));
