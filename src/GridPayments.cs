@@ -100,9 +100,9 @@ namespace FinallyGridPlanting
             var chest=ZNetScene.instance.GetPrefab(Prefabs.PrivateChest).GetComponent<Container>();
             // Prefill leaves exactly one free slot per extra plant. Example: stack size 50 in a
             // 4x2 chest with 3 targets gives 400-3=397.
-            var capacity=seed.m_itemData.m_shared.m_maxStackSize*chest.m_width*chest.m_height-positions.Length;
-            var helper=Helper(original.GetPosition(),seed.gameObject,capacity,player.PlayerID.Value,1);
-            Prefill.Set(helper,capacity);
+            var prefill=seed.m_itemData.m_shared.m_maxStackSize*chest.m_width*chest.m_height-positions.Length;
+            var helper=Helper(original.GetPosition(),seed.gameObject,prefill,player.PlayerID.Value,1);
+            Prefill.Set(helper,prefill);
             Crop.Set(helper,original.GetPrefab());Original.Set(helper,original.m_uid);Targets.Set(helper,positions);Rotation.Set(helper,heading??original.GetRotation());PlantTime.Set(helper,original.GetLong(ZDOVars.s_plantTime));
             return helper;
         }
